@@ -27,7 +27,7 @@ public class ProgramTests
     static string Device(string classGuid, string status, int problem, string id) =>
         $"{classGuid} {status} {problem} {id} {id.Substring(0, id.LastIndexOf('&'))}";
 
-    record Result(int ExitCode, string[] Changes, string[] Devices, TimeSpan Time, string Errors);
+    record Result(string[] Changes, string[] Devices, TimeSpan Time);
 
     static Result Run(params string[] devices)
     {
@@ -42,9 +42,9 @@ public class ProgramTests
         process.WaitForExit();
         const string report = "setupapi stand-in: ";
         var changes = errors.Split('\n').Where(l => l.StartsWith(report)).Select(l => l.Substring(report.Length)).ToArray();
-        var result = new Result(process.ExitCode, changes, File.ReadAllLines(list), clock.Elapsed, errors);
+        var result = new Result(changes, File.ReadAllLines(list), clock.Elapsed);
         File.Delete(list);
-        Assert.True(result.ExitCode == 0, errors);
+        Assert.True(process.ExitCode == 0, errors);
         return result;
     }
 

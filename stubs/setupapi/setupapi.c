@@ -94,7 +94,7 @@ static DeviceSet *load(void)
             && sscanf(line->guidText, "%8x-%4hx-%4hx-%2hhx%2hhx-%2hhx%2hhx%2hhx%2hhx%2hhx%2hhx",
                    &g->Data1, &g->Data2, &g->Data3, &g->Data4[0], &g->Data4[1], &g->Data4[2],
                    &g->Data4[3], &g->Data4[4], &g->Data4[5], &g->Data4[6], &g->Data4[7]) == 11;
-        line->ids = line->text + idsAt;
+        line->ids = line->text + idsAt; /* the blank before %n skips the blanks before the IDs */
     }
     free(text);
     fclose(file);
@@ -163,16 +163,17 @@ int SetupDiGetDeviceRegistryPropertyW(void *deviceInfoSet, SP_DEVINFO_DATA *devi
     Line *line = device(set, deviceInfoData->DevInst);
     if (!line)
         return fail(0, ERROR_INVALID_PARAMETER);
-    const char *ids = line->ids + strspn(line->ids, " \t");
+    const char *ids = line->ids;
     if (property != SPDRP_HARDWAREID || !*ids)
         return fail(0, ERROR_INVALID_DATA);
 
-    uint16_t wide[4096];
+    /* Each character, and each run of blanks, gives one UTF-16 unit; the list ends in one more. */
+    uint16_t wide[strlen(ids) + 2];
     uint32_t n = 0;
-    while (*ids && n < sizeof wide / sizeof *wide - 2)
+    while (*ids)
     {
         size_t length = strcspn(ids, " \t");
-        for (size_t k = 0; k < length && n < sizeof wide / sizeof *wide - 2; k++)
+        for (size_t k = 0; k < length; k++)
             wide[n++] = (unsigned char)ids[k];
         wide[n++] = 0;
         ids += length;
@@ -239,9 +240,8 @@ int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
     }
     else
         return fail(0, ERROR_INVALID_PARAMETER);
-    const char *ids = line->ids + strspn(line->ids, " \t");
     fprintf(stderr, "setupapi stand-in: %s %.*s\n", line->params.StateChange == DICS_DISABLE ? "disable" : "enable",
-        (int)strcspn(ids, " \t"), ids);
+        (int)strcspn(line->ids, " \t"), line->ids);
     int saved = save(set);
     return fail(saved, saved ? 0 : ERROR_FILE_NOT_FOUND);
 }
