@@ -204,7 +204,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -224,7 +224,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Sensor)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157"))) // Device id is PID_157 for GPS device
+                        if (hardware?.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157"))) // Device id is PID_157 for GPS device
                         {
                             // disable device
 
@@ -267,7 +267,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -285,7 +285,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Net)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157")))
+                        if (hardware?.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157")))
                         {
                             SP_CLASSINSTALL_HEADER header = new SP_CLASSINSTALL_HEADER();
                             header.cbSize = (uint)Marshal.SizeOf(header);
@@ -344,7 +344,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Net)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157")))
+                        if (hardware?.Contains("USB") == true && (hardware.Contains("12D1") && hardware.Contains("157")))
                         {
                             int status = 0, problemNumber = 0;
                             int ret = CM_Get_DevNode_Status(
@@ -408,14 +408,13 @@ namespace MobileBroadbandFix
                 needbufsize = 0;
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, buffer, bufsize, ref needbufsize);
 
-                byte[] tempbuf = new byte[needbufsize];
-                Marshal.Copy(buffer, tempbuf, 0, (int)needbufsize);
-
                 int lasterror = Marshal.GetLastWin32Error();
                 if (lasterror == ERROR_INVALID_DATA)
                     return null;
 
                 CheckError("SetupDiGetDeviceProperty", lasterror);
+                byte[] tempbuf = new byte[needbufsize];
+                Marshal.Copy(buffer, tempbuf, 0, (int)needbufsize);
                 return Encoding.Unicode.GetString(tempbuf);
             }
             finally
@@ -454,7 +453,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Bt)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087"))
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087"))
                         {
                             if (hardware.Contains("0A2B") || hardware.Contains("0A2A") || hardware.Contains("07DC"))
                             {
@@ -505,7 +504,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -524,7 +523,7 @@ namespace MobileBroadbandFix
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
                         Console.WriteLine(hardware);
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087"))
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087"))
                         {
                             if (hardware.Contains("0A2B") || hardware.Contains("0A2A") || hardware.Contains("07DC"))
                             {
@@ -587,7 +586,7 @@ namespace MobileBroadbandFix
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
                         // A device holding both "8000" and "8008" would satisfy this filter and
                         // Get_P65_USB1's alike.
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8000") ))
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8000") ))
                         {
                             int status = 0, problemNumber = 0;
                             int ret = CM_Get_DevNode_Status(
@@ -666,7 +665,7 @@ namespace MobileBroadbandFix
                         // These are ordinal, case-sensitive substring tests over the whole
                         // hardware text, so each fragment may match anywhere and in any order.
                         // This filter differs from Get_P65_USB only in "8008" against "8000".
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087") &&  (hardware.Contains("8008")))
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087") &&  (hardware.Contains("8008")))
                         {
                             int status = 0, problemNumber = 0;
                             int ret = CM_Get_DevNode_Status(
@@ -722,7 +721,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -740,7 +739,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Program.USB)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8000")) )
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8000")) )
                         {
                             SP_CLASSINSTALL_HEADER header = new SP_CLASSINSTALL_HEADER();
                             header.cbSize = (uint)Marshal.SizeOf(header);
@@ -769,8 +768,8 @@ namespace MobileBroadbandFix
             }
         }
         /// <summary>
-        /// Applies action, a StateChangeAction value, to the first device matching Get_P65_USB1's
-        /// filter, then stops. Unlike the Get method it throws when no device matches.
+        /// Applies action, a StateChangeAction value, to the first present device matching
+        /// Get_P65_USB1's filter, then stops. Unlike the Get method it throws when no device matches.
         /// </summary>
         static void Set_P65_USB1(uint action) // usb!!
         {
@@ -780,7 +779,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -800,7 +799,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Program.USB)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8008")) )
+                        if (hardware?.Contains("USB") == true && hardware.Contains("8087") && (hardware.Contains("8008")) )
                         {
                             SP_CLASSINSTALL_HEADER header = new SP_CLASSINSTALL_HEADER();
                             header.cbSize = (uint)Marshal.SizeOf(header);
@@ -865,7 +864,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Sensor)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && (hardware.Contains("1546") && hardware.Contains("01A7")))
+                        if (hardware?.Contains("USB") == true && (hardware.Contains("1546") && hardware.Contains("01A7")))
                         {
                             int status = 0, problemNumber = 0;
                             int ret = CM_Get_DevNode_Status(
@@ -911,7 +910,7 @@ namespace MobileBroadbandFix
             try
             {
                 // get an info-set
-                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                GuidPtr = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -929,7 +928,7 @@ namespace MobileBroadbandFix
                     if (devdata.classGuid == Sensor)
                     {
                         string hardware = GetStringPropertyForDevice(GuidPtr, devdata, 0x00000001);
-                        if (hardware.Contains("USB") == true && (hardware.Contains("1546") && hardware.Contains("01A7")) )
+                        if (hardware?.Contains("USB") == true && (hardware.Contains("1546") && hardware.Contains("01A7")) )
                         {
                             SP_CLASSINSTALL_HEADER header = new SP_CLASSINSTALL_HEADER();
                             header.cbSize = (uint)Marshal.SizeOf(header);

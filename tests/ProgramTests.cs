@@ -48,29 +48,32 @@ public class ProgramTests
         return result;
     }
 
+    /// <summary>An absent device with the same IDs, listed first, is passed over.</summary>
     [Fact]
     public void Job1_Disabled8008DeviceIsDisabledThenEnabled5SecondsLater()
     {
         var run = Run("# class GUID, status, problem, hardware IDs",
             Device(Net, "0x8", 0, @"PCI\VEN_8086&DEV_095A"),
+            "absent " + Device(Usb, "0x0", 0, Id8008),
             Device(Usb, "0x400", 22, Id8008),
             Device(Usb, "0x8", 0, Id8000));
 
         Assert.Equal(new[] { "disable " + Id8008, "enable " + Id8008 }, run.Changes);
-        Assert.Equal(Device(Usb, "0x8", 0, Id8008), run.Devices[2]);
-        Assert.Equal(Device(Usb, "0x8", 0, Id8000), run.Devices[3]);
+        Assert.Equal(Device(Usb, "0x8", 0, Id8008), run.Devices[3]);
+        Assert.Equal(Device(Usb, "0x8", 0, Id8000), run.Devices[4]);
         Assert.True(run.Time >= TimeSpan.FromSeconds(5), run.Time.ToString());
     }
 
+    /// <summary>A USB-class device with no hardware IDs, listed first, is passed over.</summary>
     [Fact]
     public void Job2_NotStarted8000DeviceIsDisabledThenEnabled()
     {
-        var run = Run(Device(Usb, "0x8", 0, Id8008), Device(Bluetooth, "0x8", 0, @"USB\VID_8087&PID_0A2B"),
-            Device(Usb, "0x0", 0, Id8000));
+        var run = Run($"{Usb} 0x8 0", Device(Usb, "0x8", 0, Id8008),
+            Device(Bluetooth, "0x8", 0, @"USB\VID_8087&PID_0A2B"), Device(Usb, "0x0", 0, Id8000));
 
         Assert.Equal(new[] { "disable " + Id8000, "enable " + Id8000 }, run.Changes);
-        Assert.Equal(Device(Usb, "0x8", 0, Id8008), run.Devices[0]);
-        Assert.Equal(Device(Usb, "0x8", 0, Id8000), run.Devices[2]);
+        Assert.Equal(Device(Usb, "0x8", 0, Id8008), run.Devices[1]);
+        Assert.Equal(Device(Usb, "0x8", 0, Id8000), run.Devices[3]);
     }
 
     /// <summary>

@@ -6,6 +6,8 @@
  * The devices are read from the text file named by the environment variable SETUPAPI_DEVICES,
  * one a line, '#' starting a comment line:
  *   class-GUID status-flags(hex) problem-number hardware-ID...
+ * A line that starts with "absent " is a device that was connected before and is not present now:
+ * it has no devnode status, can't change state, and a set asked for with DIGCF_PRESENT leaves it out.
  * A state change is written back to that file and reported on standard error.
  * Mono hands errno to Marshal.GetLastWin32Error, so each function sets errno to its Win32 error
  * code, 0 on success, as the last thing it does.
@@ -22,10 +24,12 @@
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
+#define ERROR_NO_SUCH_DEVINST 0xE000020B
 #define CR_SUCCESS 0
 #define CR_NO_SUCH_DEVINST 13
 #define SPDRP_HARDWAREID 1
 #define REG_MULTI_SZ 7
+#define DIGCF_PRESENT 0x2
 #define DIF_PROPERTYCHANGE 0x12
 #define DICS_ENABLE 1
 #define DICS_DISABLE 2
@@ -47,7 +51,8 @@ typedef struct
 typedef struct
 {
     char *text;
-    int isDevice;
+    int isDevice, absent;
+    uint32_t devInst;
     char guidText[64];
     GUID classGuid;
     unsigned status, problem;
@@ -56,7 +61,7 @@ typedef struct
     int hasParams;
 } Line;
 
-typedef struct { Line *lines; int count; } DeviceSet;
+typedef struct { Line *lines; int count, presentOnly; } DeviceSet;
 
 static int fail(int result, int error)
 {
@@ -81,20 +86,24 @@ static DeviceSet *load(void)
     DeviceSet *set = calloc(1, sizeof *set);
     char *text = NULL;
     size_t size = 0;
+    uint32_t devices = 0;
     while (getline(&text, &size, file) >= 0)
     {
         text[strcspn(text, "\r\n")] = 0;
         set->lines = realloc(set->lines, (set->count + 1) * sizeof *set->lines);
         Line *line = memset(&set->lines[set->count++], 0, sizeof *line);
         line->text = strdup(text);
-        int idsAt = 0;
+        int skip = 0, idsAt = 0;
+        sscanf(text, " absent %n", &skip);
+        line->absent = skip > 0;
         GUID *g = &line->classGuid;
         line->isDevice = text[strspn(text, " \t")] != '#'
-            && sscanf(text, " %63s %x %u %n", line->guidText, &line->status, &line->problem, &idsAt) == 3
+            && sscanf(text + skip, " %63s %x %u %n", line->guidText, &line->status, &line->problem, &idsAt) == 3
             && sscanf(line->guidText, "%8x-%4hx-%4hx-%2hhx%2hhx-%2hhx%2hhx%2hhx%2hhx%2hhx%2hhx",
                    &g->Data1, &g->Data2, &g->Data3, &g->Data4[0], &g->Data4[1], &g->Data4[2],
                    &g->Data4[3], &g->Data4[4], &g->Data4[5], &g->Data4[6], &g->Data4[7]) == 11;
-        line->ids = line->text + idsAt; /* the blank before %n skips the blanks before the IDs */
+        line->ids = line->text + skip + idsAt; /* the blank before %n skips the blanks before the IDs */
+        line->devInst = line->isDevice ? ++devices : 0;
     }
     free(text);
     fclose(file);
@@ -110,7 +119,7 @@ static int save(DeviceSet *set)
     {
         Line *line = &set->lines[i];
         if (line->isDevice)
-            fprintf(file, "%s 0x%x %u %s\n", line->guidText, line->status, line->problem, line->ids);
+            fprintf(file, "%s%s 0x%x %u %s\n", line->absent ? "absent " : "", line->guidText, line->status, line->problem, line->ids);
         else
             fprintf(file, "%s\n", line->text);
     }
@@ -121,7 +130,16 @@ static int save(DeviceSet *set)
 static Line *device(DeviceSet *set, uint32_t devInst)
 {
     for (int i = 0; set && i < set->count; i++)
-        if (set->lines[i].isDevice && --devInst == 0)
+        if (set->lines[i].isDevice && set->lines[i].devInst == devInst)
+            return &set->lines[i];
+    return NULL;
+}
+
+/* The device at this index of the set, or NULL; a set of present devices leaves out absent ones. */
+static Line *member(DeviceSet *set, uint32_t index)
+{
+    for (int i = 0; i < set->count; i++)
+        if (set->lines[i].isDevice && !(set->presentOnly && set->lines[i].absent) && index-- == 0)
             return &set->lines[i];
     return NULL;
 }
@@ -134,6 +152,8 @@ static DeviceSet *handle(void *deviceInfoSet)
 void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, void *parent, uint32_t flags)
 {
     DeviceSet *set = load();
+    if (set)
+        set->presentOnly = (flags & DIGCF_PRESENT) != 0;
     errno = set ? 0 : ERROR_FILE_NOT_FOUND;
     return set ? set : INVALID_HANDLE_VALUE;
 }
@@ -143,12 +163,12 @@ int SetupDiEnumDeviceInfo(void *deviceInfoSet, uint32_t memberIndex, SP_DEVINFO_
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
         return fail(0, ERROR_INVALID_HANDLE);
-    Line *line = device(set, memberIndex + 1);
+    Line *line = member(set, memberIndex);
     if (!line)
         return fail(0, ERROR_NO_MORE_ITEMS);
     deviceInfoData->cbSize = sizeof *deviceInfoData;
     deviceInfoData->ClassGuid = line->classGuid;
-    deviceInfoData->DevInst = memberIndex + 1;
+    deviceInfoData->DevInst = line->devInst;
     deviceInfoData->Reserved = 0;
     return fail(1, 0);
 }
@@ -195,6 +215,8 @@ int CM_Get_DevNode_Status(uint32_t *status, uint32_t *problemNumber, uint32_t de
 {
     DeviceSet *set = load();
     Line *line = device(set, devInst);
+    if (line && line->absent)
+        line = NULL;
     if (line)
     {
         *status = line->status;
@@ -228,6 +250,8 @@ int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
     Line *line = device(set, deviceInfoData->DevInst);
     if (!line || !line->hasParams)
         return fail(0, ERROR_INVALID_PARAMETER);
+    if (line->absent)
+        return fail(0, ERROR_NO_SUCH_DEVINST);
     if (line->params.StateChange == DICS_DISABLE)
     {
         line->status = (line->status & ~DN_STARTED) | DN_HAS_PROBLEM;
