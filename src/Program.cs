@@ -241,7 +241,6 @@ namespace MobileBroadbandFix
                             CheckError("SetupDiSetClassInstallParams", -1);
 
                             SetupDiChangeState(GuidPtr, ref devdata);
-                            var lasterr = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
                             break;
                         }
@@ -300,7 +299,6 @@ namespace MobileBroadbandFix
                             CheckError("SetupDiSetClassInstallParams", -1);
 
                             SetupDiChangeState(GuidPtr, ref devdata);
-                            var lasterr = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
                             break;
                         }
@@ -540,7 +538,6 @@ namespace MobileBroadbandFix
                                 CheckError("SetupDiSetClassInstallParams", -1);
 
                                 SetupDiChangeState(GuidPtr, ref devdata);
-                                var lasterr = Marshal.GetLastWin32Error();
                                 CheckError("SetupDiChangeState", -1);
                                 break;
                             }
@@ -754,7 +751,6 @@ namespace MobileBroadbandFix
                             CheckError("SetupDiSetClassInstallParams", -1);
 
                             SetupDiChangeState(GuidPtr, ref devdata);
-                            var lasterr = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
                             break;
                         }
@@ -821,7 +817,6 @@ namespace MobileBroadbandFix
                             // Only the first matching device is changed, because the loop breaks
                             // right after this call.
                             SetupDiChangeState(GuidPtr, ref devdata);
-                            var lasterr = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
                             break;
                         }
@@ -945,7 +940,6 @@ namespace MobileBroadbandFix
                             CheckError("SetupDiSetClassInstallParams", -1);
 
                             SetupDiChangeState(GuidPtr, ref devdata);
-                            var lasterr = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
                             break;
                         }
