@@ -116,8 +116,8 @@ namespace MobileBroadbandFix
         // device state results
         private const int DeviceFailed = 0;
         /// <summary>
-        /// The Get_ methods return these values as literal numbers, plus 99 for no match, and Main
-        /// compares against 3 and 99 directly, so the numbers must stay in step.
+        /// The Get_ methods return these states, or 99 when no device matches; Main compares the
+        /// result with DeviceRunning and 99.
         /// </summary>
         private const int DeviceDisabled = 1;
         private const int DeviceStopping = 2;
@@ -167,9 +167,9 @@ namespace MobileBroadbandFix
             // 99 means no matching device with a readable status, and nothing is changed.
             if (ret != 99)
             {
-                // 3 is DeviceRunning; any other state, disabled (1) included, gets a
+                // Any state but DeviceRunning, DeviceDisabled included, gets a
                 // disable-then-enable cycle.
-                if (ret != 3)
+                if (ret != DeviceRunning)
                 {
                     // Convert.ToUInt32 on the enum yields 2 for Disable and 1 for Enable, the
                     // numbers sent as StateChange.
@@ -184,7 +184,7 @@ namespace MobileBroadbandFix
             ret = Get_P65_USB();
             if (ret != 99)
             {
-                if (ret !=3)
+                if (ret != DeviceRunning)
                 {
                     Set_P65_USB(Convert.ToUInt32(Program.StateChangeAction.Disable));
                     System.Threading.Thread.Sleep(5000);
@@ -354,17 +354,17 @@ namespace MobileBroadbandFix
                             {
                                 if (((status & DN_HAS_PROBLEM) != 0)
                                     && (problemNumber == CM_PROB_DISABLED))
-                                    return 1;
+                                    return DeviceDisabled;
                                 else
                                     if ((status & DN_HAS_PROBLEM) != 0)
-                                        return 4;
+                                        return DeviceProblem;
                                 else if ((status & DN_PRIVATE_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else
                                 if ((status & DN_STARTED) != 0)
-                                    return 3;
+                                    return DeviceRunning;
                                 else
-                                    return 2;
+                                    return DeviceStopping;
                             }
                         }
                     }
@@ -465,17 +465,17 @@ namespace MobileBroadbandFix
                                 {
                                     if (((status & DN_HAS_PROBLEM) != 0)
                                         && (problemNumber == CM_PROB_DISABLED))
-                                        return 1;
+                                        return DeviceDisabled;
                                     else
                                         if ((status & DN_HAS_PROBLEM) != 0)
-                                        return 4;
+                                        return DeviceProblem;
                                     else if ((status & DN_PRIVATE_PROBLEM) != 0)
-                                        return 4;
+                                        return DeviceProblem;
                                     else
                                     if ((status & DN_STARTED) != 0)
-                                        return 3;
+                                        return DeviceRunning;
                                     else
-                                        return 2;
+                                        return DeviceStopping;
                                 }
                             }
                         }
@@ -595,17 +595,17 @@ namespace MobileBroadbandFix
                             {
                                 if (((status & DN_HAS_PROBLEM) != 0)
                                     && (problemNumber == CM_PROB_DISABLED))
-                                    return 1;
+                                    return DeviceDisabled;
                                 else
                                     if ((status & DN_HAS_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else if ((status & DN_PRIVATE_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else
                                 if ((status & DN_STARTED) != 0)
-                                    return 3;
+                                    return DeviceRunning;
                                 else
-                                    return 2;
+                                    return DeviceStopping;
                             }
                         }
                     }
@@ -681,17 +681,17 @@ namespace MobileBroadbandFix
                                 // returns 4; 0x8 returns 3; 0 returns 2.
                                 if (((status & DN_HAS_PROBLEM) != 0)
                                     && (problemNumber == CM_PROB_DISABLED))
-                                    return 1;
+                                    return DeviceDisabled;
                                 else
                                     if ((status & DN_HAS_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else if ((status & DN_PRIVATE_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else
                                 if ((status & DN_STARTED) != 0)
-                                    return 3;
+                                    return DeviceRunning;
                                 else
-                                    return 2;
+                                    return DeviceStopping;
                             }
                             
                         }
@@ -871,17 +871,17 @@ namespace MobileBroadbandFix
                             {
                                 if (((status & DN_HAS_PROBLEM) != 0)
                                     && (problemNumber == CM_PROB_DISABLED))
-                                    return 1;
+                                    return DeviceDisabled;
                                 else
                                     if ((status & DN_HAS_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else if ((status & DN_PRIVATE_PROBLEM) != 0)
-                                    return 4;
+                                    return DeviceProblem;
                                 else
                                 if ((status & DN_STARTED) != 0)
-                                    return 3;
+                                    return DeviceRunning;
                                 else
-                                    return 2;
+                                    return DeviceStopping;
                             }
                         }
                     }
