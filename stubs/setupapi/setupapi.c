@@ -63,7 +63,7 @@ typedef struct
 
 typedef struct { Line *lines; int count, presentOnly; } DeviceSet;
 
-static int fail(int result, int error)
+static int setLastError(int result, int error)
 {
     errno = error;
     return result;
@@ -162,15 +162,15 @@ int SetupDiEnumDeviceInfo(void *deviceInfoSet, uint32_t memberIndex, SP_DEVINFO_
 {
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
-        return fail(0, ERROR_INVALID_HANDLE);
+        return setLastError(0, ERROR_INVALID_HANDLE);
     Line *line = member(set, memberIndex);
     if (!line)
-        return fail(0, ERROR_NO_MORE_ITEMS);
+        return setLastError(0, ERROR_NO_MORE_ITEMS);
     deviceInfoData->cbSize = sizeof *deviceInfoData;
     deviceInfoData->ClassGuid = line->classGuid;
     deviceInfoData->DevInst = line->devInst;
     deviceInfoData->Reserved = 0;
-    return fail(1, 0);
+    return setLastError(1, 0);
 }
 
 /* The hardware IDs as REG_MULTI_SZ in UTF-16; sizes are in bytes. */
@@ -179,13 +179,13 @@ int SetupDiGetDeviceRegistryPropertyW(void *deviceInfoSet, SP_DEVINFO_DATA *devi
 {
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
-        return fail(0, ERROR_INVALID_HANDLE);
+        return setLastError(0, ERROR_INVALID_HANDLE);
     Line *line = device(set, deviceInfoData->DevInst);
     if (!line)
-        return fail(0, ERROR_INVALID_PARAMETER);
+        return setLastError(0, ERROR_INVALID_PARAMETER);
     const char *ids = line->ids;
     if (property != SPDRP_HARDWAREID || !*ids)
-        return fail(0, ERROR_INVALID_DATA);
+        return setLastError(0, ERROR_INVALID_DATA);
 
     /* Each character, and each run of blanks, gives one UTF-16 unit; the list ends in one more. */
     uint16_t wide[strlen(ids) + 2];
@@ -206,9 +206,9 @@ int SetupDiGetDeviceRegistryPropertyW(void *deviceInfoSet, SP_DEVINFO_DATA *devi
     if (requiredSize)
         *requiredSize = n * sizeof *wide;
     if (!propertyBuffer || propertyBufferSize < n * sizeof *wide)
-        return fail(0, ERROR_INSUFFICIENT_BUFFER);
+        return setLastError(0, ERROR_INSUFFICIENT_BUFFER);
     memcpy(propertyBuffer, wide, n * sizeof *wide);
-    return fail(1, 0);
+    return setLastError(1, 0);
 }
 
 int CM_Get_DevNode_Status(uint32_t *status, uint32_t *problemNumber, uint32_t devInst, uint32_t flags)
@@ -224,7 +224,7 @@ int CM_Get_DevNode_Status(uint32_t *status, uint32_t *problemNumber, uint32_t de
     }
     if (set)
         release(set);
-    return fail(line ? CR_SUCCESS : CR_NO_SUCH_DEVINST, 0);
+    return setLastError(line ? CR_SUCCESS : CR_NO_SUCH_DEVINST, 0);
 }
 
 int SetupDiSetClassInstallParams(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData,
@@ -232,26 +232,26 @@ int SetupDiSetClassInstallParams(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInf
 {
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
-        return fail(0, ERROR_INVALID_HANDLE);
+        return setLastError(0, ERROR_INVALID_HANDLE);
     Line *line = device(set, deviceInfoData->DevInst);
     if (!line || classInstallParamsSize != sizeof *classInstallParams
         || classInstallParams->InstallFunction != DIF_PROPERTYCHANGE)
-        return fail(0, ERROR_INVALID_PARAMETER);
+        return setLastError(0, ERROR_INVALID_PARAMETER);
     line->params = *classInstallParams;
     line->hasParams = 1;
-    return fail(1, 0);
+    return setLastError(1, 0);
 }
 
 int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
 {
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
-        return fail(0, ERROR_INVALID_HANDLE);
+        return setLastError(0, ERROR_INVALID_HANDLE);
     Line *line = device(set, deviceInfoData->DevInst);
     if (!line || !line->hasParams)
-        return fail(0, ERROR_INVALID_PARAMETER);
+        return setLastError(0, ERROR_INVALID_PARAMETER);
     if (line->absent)
-        return fail(0, ERROR_NO_SUCH_DEVINST);
+        return setLastError(0, ERROR_NO_SUCH_DEVINST);
     if (line->params.StateChange == DICS_DISABLE)
     {
         line->status = (line->status & ~DN_STARTED) | DN_HAS_PROBLEM;
@@ -263,18 +263,18 @@ int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
         line->problem = 0;
     }
     else
-        return fail(0, ERROR_INVALID_PARAMETER);
+        return setLastError(0, ERROR_INVALID_PARAMETER);
     fprintf(stderr, "setupapi stand-in: %s %.*s\n", line->params.StateChange == DICS_DISABLE ? "disable" : "enable",
         (int)strcspn(line->ids, " \t"), line->ids);
     int saved = save(set);
-    return fail(saved, saved ? 0 : ERROR_FILE_NOT_FOUND);
+    return setLastError(saved, saved ? 0 : ERROR_FILE_NOT_FOUND);
 }
 
 int SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
 {
     DeviceSet *set = handle(deviceInfoSet);
     if (!set)
-        return fail(0, ERROR_INVALID_HANDLE);
+        return setLastError(0, ERROR_INVALID_HANDLE);
     release(set);
-    return fail(1, 0);
+    return setLastError(1, 0);
 }
